@@ -1,0 +1,7 @@
+namespace Fenlavia.Desktop.Shared;
+
+public enum AppLang
+{
+    Kor = 0,
+    Eng = 1,
+}
