@@ -55,4 +55,7 @@ public static partial class AccountIdInput
         box.CaretIndex = Math.Min(caret, filtered.Length);
     }
 
+    /// <summary>허용 문자(영문·숫자·_ - .)만 남긴다.</summary>
+    public static string Filter(string? text) =>
+        string.IsNullOrEmpty(text) ? "" : new string(text.Where(c => IsValidCharText(c.ToString())).ToArray());
 }

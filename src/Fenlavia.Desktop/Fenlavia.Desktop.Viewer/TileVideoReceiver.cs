@@ -130,6 +130,7 @@ public sealed class TileVideoReceiver : IAsyncDisposable
 
                     if (control.IsBye)
                     {
+                        _onDisconnected?.Invoke();
                         break;
                     }
 

@@ -30,6 +30,13 @@ public static partial class SessionIdInput
     public static string Normalize(string? raw) =>
         string.IsNullOrEmpty(raw) ? "" : new string(raw.Where(char.IsDigit).ToArray());
 
+    /// <summary>숫자만 남기고 maxDigits 자리까지 자른다.</summary>
+    public static string Filter(string? raw, int maxDigits)
+    {
+        var digits = Normalize(raw);
+        return digits.Length > maxDigits ? digits[..maxDigits] : digits;
+    }
+
     public static bool IsComplete(string digits, int maxDigits = DefaultMaxDigits) =>
         digits.Length == maxDigits && DigitOnly.IsMatch(digits);
 

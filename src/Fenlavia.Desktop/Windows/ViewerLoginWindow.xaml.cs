@@ -63,7 +63,7 @@ public partial class ViewerLoginWindow : Window
         LoginButton.IsEnabled = false;
         try
         {
-            var resp = await _api.LoginAsync(username, password);
+            var resp = await _api.LoginAsync(username, password, CancellationToken.None);
             ViewerAuthSession.SetLoggedIn(resp.Username, resp.AccessToken);
             LoggedIn = true;
             DialogResult = true;

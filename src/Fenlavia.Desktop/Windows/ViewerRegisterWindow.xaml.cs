@@ -59,7 +59,7 @@ public partial class ViewerRegisterWindow : Window
         SubmitButton.IsEnabled = false;
         try
         {
-            await _api.RegisterAsync(user, email, pw);
+            await _api.RegisterAsync(user, email, pw, CancellationToken.None);
             RegisteredUsername = user;
             MessageBox.Show(this, Ui.T("auth.registerOk"), "Fenlavia");
             DialogResult = true;

@@ -280,7 +280,7 @@ public static class Ui
         => TitleLeft(caption) + " - Ver " + AppVersion.Display;
 
     /// <summary>시작 및 언어 전환 시 모든 Fenlavia 창 제목을 통일한다.</summary>
-    public static void SetWindowTitle(Window window, string caption)
+    public static void SetWindowTitle(Window window, string caption = "")
         => window.Title = FormatWindowTitle(caption);
 
     private static string TitleLeft(string caption)

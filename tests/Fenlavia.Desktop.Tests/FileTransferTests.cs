@@ -1,0 +1,79 @@
+using Fenlavia.Desktop.Host;
+using Fenlavia.Desktop.Shared;
+using Fenlavia.Desktop.Viewer;
+
+namespace Fenlavia.Desktop.Tests;
+
+public sealed class FileTransferTests : IAsyncLifetime
+{
+    private readonly string _hostRoot = Directory.CreateTempSubdirectory("fenlavia-host-").FullName;
+    private Loopback _pair = null!;
+    private HostFileService _hostFiles = null!;
+    private HostInputReceiver _hostReceiver = null!;
+    private FileTransferSession _viewer = null!;
+
+    public async Task InitializeAsync()
+    {
+        _pair = await Loopback.OpenAsync();
+        // Host: MainWindow.StartAsHostAsync 처럼 HostInputReceiver 가 파일 프레임을 HostFileService 로 넘긴다.
+        _hostFiles = new HostFileService(_pair.Host);
+        _hostReceiver = new HostInputReceiver(_pair.Host, _hostFiles, () => Task.CompletedTask, () => { }, () => { });
+        _hostReceiver.Start();
+        _viewer = new FileTransferSession(_pair.Viewer);
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var (kind, payload) = await _pair.Viewer.ReceiveFrameAsync(CancellationToken.None);
+                if (kind == FrameKind.File)
+                    await _viewer.HandlePayloadAsync(payload);
+            }
+        });
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _hostReceiver.DisposeAsync();
+        await _viewer.DisposeAsync();
+        await _hostFiles.DisposeAsync();
+        await _pair.DisposeAsync();
+        Directory.Delete(_hostRoot, recursive: true);
+    }
+
+    [Fact]
+    public async Task ListUploadMkdirDownloadSmoke() =>
+        Assert.Equal(0, await SmokeTests.RunT8Async());
+
+    [Fact]
+    public async Task DeleteRenameAndCopyOnHost()
+    {
+        var a = Path.Combine(_hostRoot, "a.txt");
+        var sub = Path.Combine(_hostRoot, "sub");
+        await File.WriteAllTextAsync(a, "A");
+        await File.WriteAllTextAsync(Path.Combine(_hostRoot, "gone.txt"), "x");
+        Directory.CreateDirectory(sub);
+        await File.WriteAllTextAsync(Path.Combine(sub, "a.txt"), "old");
+
+        await _viewer.DeleteHostAsync(Path.Combine(_hostRoot, "gone.txt"), CancellationToken.None);
+        await _viewer.CopyHostAsync(a, sub, CancellationToken.None);
+        await _viewer.RenameHostAsync(a, "b.txt", CancellationToken.None);
+
+        var names = (await _viewer.ListHostAsync(_hostRoot, CancellationToken.None)).Select(e => e.Name);
+        Assert.Equal(["sub", "b.txt"], names);
+        Assert.Equal("A", await File.ReadAllTextAsync(Path.Combine(sub, "a (1).txt")));
+        Assert.Equal("old", await File.ReadAllTextAsync(Path.Combine(sub, "a.txt")));
+    }
+
+    [Fact]
+    public async Task HostErrorsComeBackAsExceptions()
+    {
+        var local = Path.Combine(_hostRoot, "local.txt");
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _viewer.DownloadFileAsync(Guid.NewGuid(), _hostRoot, "missing.txt", local, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _viewer.MkdirHostAsync(_hostRoot, "..", CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _viewer.DeleteHostAsync(Path.Combine(_hostRoot, "missing.txt"), CancellationToken.None));
+        Assert.False(File.Exists(local));
+    }
+}
