@@ -192,23 +192,9 @@ public sealed class FileTransferSession : IAsyncDisposable
         var dir = Path.GetDirectoryName(localDestPath);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
-        await SendControlAsync(new FileControlMessage
-        {
-            Op = "TransferOffer",
-            RequestId = reqId,
-            JobId = jobId.ToString("N"),
-            Direction = "Download",
-            Path = hostDir,
-            RelativePath = relativePath
-        }, ct).ConfigureAwait(false);
-
-        var accept = await WaitAsync(tcs, ct).ConfigureAwait(false);
-        if (accept.Op == "TransferReject" || !accept.Ok)
-            throw new InvalidOperationException(accept.Error ?? "download rejected");
-
-        var expected = accept.Size;
+        // 오퍼 전에 등록: 호스트는 수락 직후 청크와 TransferDone 을 보낸다
         var fs = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None);
-        _downloads[jobId] = new DownloadState(localDestPath, partial, fs, expected);
+        _downloads[jobId] = new DownloadState(localDestPath, partial, fs, tcs.Task);
 
         var done = new TaskCompletionSource<(bool ok, string? err)>(TaskCreationOptions.RunContinuationsAsynchronously);
         void OnFinished(Guid id, bool ok, string? err)
@@ -219,6 +205,28 @@ public sealed class FileTransferSession : IAsyncDisposable
         JobFinished += OnFinished;
         try
         {
+            try
+            {
+                await SendControlAsync(new FileControlMessage
+                {
+                    Op = "TransferOffer",
+                    RequestId = reqId,
+                    JobId = jobId.ToString("N"),
+                    Direction = "Download",
+                    Path = hostDir,
+                    RelativePath = relativePath
+                }, ct).ConfigureAwait(false);
+
+                var accept = await WaitAsync(tcs, ct).ConfigureAwait(false);
+                if (accept.Op == "TransferReject" || !accept.Ok)
+                    throw new InvalidOperationException(accept.Error ?? "download rejected");
+            }
+            catch
+            {
+                FinishDownload(jobId, false, null);
+                throw;
+            }
+
             using var reg = ct.Register(() =>
             {
                 _ = CancelTransferAsync(jobId, CancellationToken.None);
@@ -339,18 +347,21 @@ public sealed class FileTransferSession : IAsyncDisposable
 
     private sealed class DownloadState
     {
-        public DownloadState(string finalPath, string partialPath, FileStream stream, long expectedSize)
+        private readonly Task<FileControlMessage> _accept;
+
+        public DownloadState(string finalPath, string partialPath, FileStream stream, Task<FileControlMessage> accept)
         {
             FinalPath = finalPath;
             PartialPath = partialPath;
             Stream = stream;
-            ExpectedSize = expectedSize;
+            _accept = accept;
         }
 
         public string FinalPath { get; }
         public string PartialPath { get; }
         public FileStream Stream { get; }
-        public long ExpectedSize { get; }
+        // 수락이 먼저 처리되므로(_recvGate 순서) 청크가 올 때는 수락의 크기가 있다
+        public long ExpectedSize => _accept.IsCompletedSuccessfully ? _accept.Result.Size : 0;
     }
 
     private sealed class UploadState

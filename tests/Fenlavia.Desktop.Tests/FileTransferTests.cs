@@ -25,8 +25,9 @@ public sealed class FileTransferTests : IAsyncLifetime
             while (true)
             {
                 var (kind, payload) = await _pair.Viewer.ReceiveFrameAsync(CancellationToken.None);
+                // TileVideoReceiver 처럼 기다리지 않고 넘긴다.
                 if (kind == FrameKind.File)
-                    await _viewer.HandlePayloadAsync(payload);
+                    _ = _viewer.HandlePayloadAsync(payload);
             }
         });
     }
@@ -43,6 +44,19 @@ public sealed class FileTransferTests : IAsyncLifetime
     [Fact]
     public async Task ListUploadMkdirDownloadSmoke() =>
         Assert.Equal(0, await SmokeTests.RunT8Async());
+
+    [Fact]
+    public async Task SmallDownloadsInARowAllEndWithTheirContent()
+    {
+        for (var i = 0; i < 20; i++)
+        {
+            await File.WriteAllTextAsync(Path.Combine(_hostRoot, $"note {i}"), $"content {i}");
+            var local = Path.Combine(_hostRoot, "down", $"note {i}");
+            var download = _viewer.DownloadFileAsync(Guid.NewGuid(), _hostRoot, $"note {i}", local, CancellationToken.None);
+            await download.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal($"content {i}", await File.ReadAllTextAsync(local));
+        }
+    }
 
     [Fact]
     public async Task DeleteRenameAndCopyOnHost()
@@ -75,5 +89,6 @@ public sealed class FileTransferTests : IAsyncLifetime
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _viewer.DeleteHostAsync(Path.Combine(_hostRoot, "missing.txt"), CancellationToken.None));
         Assert.False(File.Exists(local));
+        Assert.False(File.Exists(local + ".fenlavia.partial"));
     }
 }
