@@ -50,18 +50,26 @@ public sealed class InboundListener : IAsyncDisposable
     {
         if (_listener is null) throw new InvalidOperationException("Listener not started.");
         var tcp = await _listener.AcceptTcpClientAsync(ct).ConfigureAwait(false);
-        TcpSession.Configure(tcp);
-        var channel = new FrameChannel(tcp.GetStream());
+        try
+        {
+            TcpSession.Configure(tcp);
+            var channel = new FrameChannel(tcp.GetStream());
 
-        // 호스트가 Hello를 먼저 보낸다
-        var hostHello = await channel.ReceiveJsonAsync(AppJsonContext.Default.HelloMessage, ct).ConfigureAwait(false);
-        var peer = hostHello ?? throw new InvalidOperationException("Empty hello from host.");
+            // 호스트가 Hello를 먼저 보낸다
+            var hostHello = await channel.ReceiveJsonAsync(AppJsonContext.Default.HelloMessage, ct).ConfigureAwait(false);
+            var peer = hostHello ?? throw new InvalidOperationException("Empty hello from host.");
 
-        // 버전 확인 뒤 뷰어 Hello를 답한다
-        ProtocolHello.EnsureCompatible(new HelloMessage { Role = "Viewer", Version = protocolVersion }, peer);
-        await channel.SendJsonAsync(new HelloMessage { Role = "Viewer", Version = protocolVersion }, AppJsonContext.Default.HelloMessage, ct).ConfigureAwait(false);
+            // 버전 확인 뒤 뷰어 Hello를 답한다
+            ProtocolHello.EnsureCompatible(new HelloMessage { Role = "Viewer", Version = protocolVersion }, peer);
+            await channel.SendJsonAsync(new HelloMessage { Role = "Viewer", Version = protocolVersion }, AppJsonContext.Default.HelloMessage, ct).ConfigureAwait(false);
 
-        return (tcp, peer);
+            return (tcp, peer);
+        }
+        catch
+        {
+            tcp.Dispose();
+            throw;
+        }
     }
 
     public void Stop()
