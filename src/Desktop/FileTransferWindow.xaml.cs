@@ -23,6 +23,7 @@ public partial class FileTransferWindow : Window
     private CancellationTokenSource _cts = new();
     private volatile bool _closing;
     private int _localRefreshSeq;
+    private int _hostRefreshSeq;
     private string _localPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     private string _hostPath = "";
     private List<ClipItem>? _localClip;
@@ -40,7 +41,8 @@ public partial class FileTransferWindow : Window
         Loaded += async (_, _) =>
         {
             await RefreshLocalAsync();
-            await RefreshHostAsync();
+            if (!_closing)
+                await RefreshHostAsync();
         };
 
         Closing += (_, _) =>
@@ -124,11 +126,14 @@ public partial class FileTransferWindow : Window
 
     private async Task RefreshHostAsync()
     {
+        var seq = Interlocked.Increment(ref _hostRefreshSeq);
         _hostRows.Clear();
         HostPathBox.Text = string.IsNullOrEmpty(_hostPath) ? "(드라이브)" : _hostPath;
         try
         {
             var items = await _session.ListHostAsync(_hostPath, _cts.Token).ConfigureAwait(true);
+            if (seq != Volatile.Read(ref _hostRefreshSeq))
+                return;
             foreach (var f in items)
             {
                 var full = string.IsNullOrEmpty(_hostPath)
@@ -200,7 +205,15 @@ public partial class FileTransferWindow : Window
         if (selected.Count == 0)
             return;
 
-        await RunQueuedTransfersAsync(selected, upload: true);
+        try
+        {
+            await RunQueuedTransfersAsync(selected, upload: true);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) when (!_closing)
+        {
+            MessageBox.Show(this, ex.Message, Ui.T("ft.send"));
+        }
     }
 
     private async void ReceiveButton_Click(object sender, RoutedEventArgs e)
@@ -215,11 +228,21 @@ public partial class FileTransferWindow : Window
         if (selected.Count == 0)
             return;
 
-        await RunQueuedTransfersAsync(selected, upload: false);
+        try
+        {
+            await RunQueuedTransfersAsync(selected, upload: false);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) when (!_closing)
+        {
+            MessageBox.Show(this, ex.Message, Ui.T("ft.receive"));
+        }
     }
 
     private async Task RunQueuedTransfersAsync(IReadOnlyList<FileRow> selected, bool upload)
     {
+        // 창이 닫히면 _cts 는 Dispose 되므로 토큰은 await 전에 한 번 읽는다
+        var ct = _cts.Token;
         var work = new List<TransferWorkItem>();
         foreach (var row in selected)
         {
@@ -228,7 +251,7 @@ public partial class FileTransferWindow : Window
                 if (upload)
                 {
                     var files = new List<(FileRow, string)>();
-                    await PrepareUploadTreeAsync(row.FullPath, _hostPath, row.Name, files, _cts.Token);
+                    await PrepareUploadTreeAsync(row.FullPath, _hostPath, row.Name, files, ct);
 
                     foreach (var (f, dir) in files)
                         work.Add(new TransferWorkItem(f, dir, _localPath, upload: true));
@@ -239,7 +262,7 @@ public partial class FileTransferWindow : Window
                         continue;
 
                     var files = new List<(FileRow, string, string)>();
-                    await PrepareDownloadTreeAsync(row.FullPath, Path.Combine(_localPath, row.Name), files, _cts.Token);
+                    await PrepareDownloadTreeAsync(row.FullPath, Path.Combine(_localPath, row.Name), files, ct);
 
                     foreach (var (f, hostDir, localDir) in files)
                         work.Add(new TransferWorkItem(f, hostDir, localDir, upload: false));
@@ -262,7 +285,7 @@ public partial class FileTransferWindow : Window
                 TotalBytes = item.Row.Size,
                 DoneBytes = 0,
             };
-            vm.AttachToken(_cts.Token);
+            vm.AttachToken(ct);
             item.Vm = vm;
             _jobs.Add(vm);
         }

@@ -334,10 +334,11 @@ public sealed class FileTransferSession : IAsyncDisposable
         foreach (var kv in _pending)
             kv.Value.TrySetCanceled();
         _pending.Clear();
-        foreach (var dl in _downloads.Values)
+        foreach (var (id, dl) in _downloads)
         {
             try { dl.Stream.Dispose(); } catch { }
             try { File.Delete(dl.PartialPath); } catch { }
+            JobFinished?.Invoke(id, false, "cancelled");
         }
         _downloads.Clear();
         _sendGate.Dispose();

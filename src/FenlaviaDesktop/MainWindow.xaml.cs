@@ -1143,6 +1143,9 @@ namespace Fenlavia.Desktop
                 MyIdText.Text = FormatSessionId(session.Id);
                 SetIdleStatus();
                 AppendLog(Ui.Tf("log.idReissued", FormatSessionId(session.Id)));
+                // ID 가 없어 폴링이 끝났거나 시작되지 않았으면 새 ID 로 다시 시작한다.
+                if (oldId == null)
+                    _ = PollForClaimAsync(_lifetime.Token);
             }
             catch (Exception)
             {

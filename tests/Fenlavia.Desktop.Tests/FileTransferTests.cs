@@ -59,6 +59,18 @@ public sealed class FileTransferTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task DisposingTheSessionEndsAnAcceptedDownload()
+    {
+        await File.WriteAllBytesAsync(Path.Combine(_hostRoot, "big.bin"), new byte[16 << 20]);
+        var local = Path.Combine(_hostRoot, "down", "big.bin");
+        // 세션이 끝나면(MainWindow 의 정리) 받던 다운로드도 끝나야 한다: 첫 청크를 쓴 뒤 닫는다.
+        _viewer.DownloadProgress += (_, _, _) => _ = _viewer.DisposeAsync();
+        var download = _viewer.DownloadFileAsync(Guid.NewGuid(), _hostRoot, "big.bin", local, CancellationToken.None);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.False(File.Exists(local + ".fenlavia.partial"));
+    }
+
+    [Fact]
     public async Task DeleteRenameAndCopyOnHost()
     {
         var a = Path.Combine(_hostRoot, "a.txt");

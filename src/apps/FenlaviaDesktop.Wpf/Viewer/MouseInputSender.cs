@@ -157,7 +157,12 @@ public sealed class MouseInputSender : IDisposable
 
     private void SendButton(MouseButtonEventArgs e, MouseInputAction action, MouseButtons button)
     {
-        if (!TryMap(e.GetPosition(_image), out var nx, out var ny)) return;
+        if (!TryMap(e.GetPosition(_image), out var nx, out var ny))
+        {
+            // A release outside the image still goes out, at the last mapped position.
+            if (action != MouseInputAction.Up) return;
+            (nx, ny) = (_lastX, _lastY);
+        }
         _lastX = nx;
         _lastY = ny;
         if (action == MouseInputAction.Down)
