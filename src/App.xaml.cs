@@ -10,63 +10,55 @@ public partial class App : Application
     {
         if (e.Args.Any(a => string.Equals(a, "--smoke-t2a", StringComparison.OrdinalIgnoreCase)))
         {
-            Shutdown(await SmokeTests.RunT2aAsync());
+            Shutdown(await SmokeTests.RunDirectHelloAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t2", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT2Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunSignalingHelloAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t3", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT3Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunVideoStreamAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-capture", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunCaptureBenchAsync();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunCaptureBenchAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t4", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT4Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunMouseFrameAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t5", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT5Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunKeyboardFrameAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t6", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT6Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunClickMappingAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t7", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT7Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunJpegAndVersionAsync());
             return;
         }
 
         if (e.Args.Any(a => string.Equals(a, "--smoke-t8", StringComparison.OrdinalIgnoreCase)))
         {
-            var rc = await SmokeTests.RunT8Async();
-            Shutdown(rc);
+            Shutdown(await SmokeTests.RunFileTransferAsync());
             return;
         }
 

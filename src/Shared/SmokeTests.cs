@@ -11,15 +11,15 @@ namespace Fenlavia.Desktop.Shared;
 public static class SmokeTests
 {
     /// <summary>
-    /// T2a: Host(CONNECT) → Viewer(LISTEN) TCP hello 라운드트립.
+    /// Host(CONNECT) → Viewer(LISTEN) TCP hello 라운드트립.
     /// </summary>
-    public static async Task<int> RunT2aAsync()
+    public static async Task<int> RunDirectHelloAsync()
     {
         var settings = new AppSettings { ListenPort = 55110, ProtocolVersion = "0.3.0" };
         var listener = new InboundListener();
         try
         {
-            listener.Start(55110);
+            listener.Start(settings.ListenPort);
             var serverTask = listener.AcceptAndHelloAsync(settings.ProtocolVersion, CancellationToken.None);
             var connectTask = OutboundConnector.ConnectAndHelloAsync("127.0.0.1", listener.BoundPort, settings.ProtocolVersion, CancellationToken.None);
             var accept = await serverTask.ConfigureAwait(false);
@@ -41,9 +41,9 @@ public static class SmokeTests
     }
 
     /// <summary>
-    /// T2: 서버 경유 — Host(CONNECT) ↔ 서버 ↔ Viewer(LISTEN+Claim).
+    /// 서버 경유 — Host(CONNECT) ↔ 서버 ↔ Viewer(LISTEN+Claim).
     /// </summary>
-    public static async Task<int> RunT2Async()
+    public static async Task<int> RunSignalingHelloAsync()
     {
         var settings = AppSettings.Load();
         using var signaling = new SignalingApiClient(settings.ServerBaseUrl);
@@ -95,8 +95,8 @@ public static class SmokeTests
         }
     }
 
-    /// <summary>동일 PC: JPEG 왕복 + Host 비디오 타일 송신 + Viewer 수신(T3).</summary>
-    public static async Task<int> RunT3Async()
+    /// <summary>동일 PC: JPEG 왕복 + Host 비디오 타일 송신 + Viewer 수신.</summary>
+    public static async Task<int> RunVideoStreamAsync()
     {
         var settings = new AppSettings { ListenPort = 55111, ProtocolVersion = "0.3.0" };
         var logPath = Path.Combine(AppContext.BaseDirectory, "smoke-t3.log");
@@ -111,11 +111,11 @@ public static class SmokeTests
             }
             Log("jpeg roundtrip ok");
 
-            // Viewer 가 LISTEN, Host 가 CONNECT (T2 와 동일)
+            // Viewer 가 LISTEN, Host 가 CONNECT
             var listener = new InboundListener();
             try
             {
-                listener.Start(55111);
+                listener.Start(settings.ListenPort);
                 Log($"listen={listener.BoundPort}");
                 var serverTask = listener.AcceptAndHelloAsync(settings.ProtocolVersion, CancellationToken.None);
                 var connectTask = OutboundConnector.ConnectAndHelloAsync("127.0.0.1", listener.BoundPort, settings.ProtocolVersion, CancellationToken.None);
@@ -248,8 +248,8 @@ public static class SmokeTests
         void Log(string m) => log.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {m}");
     }
 
-    /// <summary>T7: 자동 스모크 — JPEG 코덱 + 프로토콜 엄격 매칭.</summary>
-    public static async Task<int> RunT7Async()
+    /// <summary>자동 스모크 — JPEG 코덱 + 프로토콜 엄격 매칭.</summary>
+    public static async Task<int> RunJpegAndVersionAsync()
     {
         var logPath = Path.Combine(AppContext.BaseDirectory, "smoke-t7.log");
         var log = new StringBuilder();
@@ -374,8 +374,8 @@ public static class SmokeTests
         void Log(string m) => sb.AppendLine(m);
     }
 
-    /// <summary>T4: 마우스 프레임 TCP 왕복 (Viewer→Host 프로토콜).</summary>
-    public static async Task<int> RunT4Async()
+    /// <summary>마우스 프레임 TCP 왕복 (Viewer→Host 프로토콜).</summary>
+    public static async Task<int> RunMouseFrameAsync()
     {
         var logPath = Path.Combine(AppContext.BaseDirectory, "smoke-t4.log");
         var log = new StringBuilder();
@@ -439,15 +439,11 @@ public static class SmokeTests
             return 3;
         }
 
-        void Log(string m)
-        {
-            var line = $"{DateTime.Now:HH:mm:ss.fff} {m}";
-            log.AppendLine(line);
-        }
+        void Log(string m) => log.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {m}");
     }
 
-    /// <summary>T5: 한/영 토글 프레임 TCP 왕복.</summary>
-    public static async Task<int> RunT5Async()
+    /// <summary>한/영 토글 프레임 TCP 왕복.</summary>
+    public static async Task<int> RunKeyboardFrameAsync()
     {
         var logPath = Path.Combine(AppContext.BaseDirectory, "smoke-t5.log");
         var log = new StringBuilder();
@@ -521,8 +517,8 @@ public static class SmokeTests
         void Log(string m) => log.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {m}");
     }
 
-    /// <summary>T6: Viewer fit 매핑 + Host 가상 데스크톱 절대 좌표.</summary>
-    public static async Task<int> RunT6Async()
+    /// <summary>Viewer fit 매핑 + Host 가상 데스크톱 절대 좌표.</summary>
+    public static async Task<int> RunClickMappingAsync()
     {
         var logPath = Path.Combine(AppContext.BaseDirectory, "smoke-t6.log");
         var log = new StringBuilder();
@@ -606,8 +602,8 @@ public static class SmokeTests
         void Log(string m) => log.AppendLine($"{DateTime.Now:HH:mm:ss.fff} {m}");
     }
 
-    /// <summary>T8: 파일 frame + TCP 루프백 list/upload/download/mkdir.</summary>
-    public static async Task<int> RunT8Async()
+    /// <summary>파일 frame + TCP 루프백 list/upload/download/mkdir.</summary>
+    public static async Task<int> RunFileTransferAsync()
     {
         var logPath = Path.Combine(AppContext.BaseDirectory, "smoke-t8.log");
         var log = new StringBuilder();

@@ -8,11 +8,11 @@ public sealed class ConnectionTests
 {
     [Fact]
     public async Task HostConnectsToViewerAndHellosMeet() =>
-        Assert.Equal(0, await SmokeTests.RunT2aAsync());
+        Assert.Equal(0, await SmokeTests.RunDirectHelloAsync());
 
     [Fact]
     public async Task JpegRoundTripsAndVersionMismatchIsRefused() =>
-        Assert.Equal(0, await SmokeTests.RunT7Async());
+        Assert.Equal(0, await SmokeTests.RunJpegAndVersionAsync());
 
     [Fact]
     public async Task VersionMismatchEndsTheHostsHelloToo()
@@ -29,15 +29,15 @@ public sealed class ConnectionTests
 
     [Fact]
     public async Task MouseFrameCrossesTcp() =>
-        Assert.Equal(0, await SmokeTests.RunT4Async());
+        Assert.Equal(0, await SmokeTests.RunMouseFrameAsync());
 
     [Fact]
     public async Task KeyAndHangulFramesCrossTcp() =>
-        Assert.Equal(0, await SmokeTests.RunT5Async());
+        Assert.Equal(0, await SmokeTests.RunKeyboardFrameAsync());
 
     [Fact]
     public async Task ViewerClickMapsToHostScreen() =>
-        Assert.Equal(0, await SmokeTests.RunT6Async());
+        Assert.Equal(0, await SmokeTests.RunClickMappingAsync());
 
     [Fact]
     public async Task ClosedStreamEndsReceiveWithEndOfStream()

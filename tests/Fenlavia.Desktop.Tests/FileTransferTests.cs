@@ -43,7 +43,7 @@ public sealed class FileTransferTests : IAsyncLifetime
 
     [Fact]
     public async Task ListUploadMkdirDownloadSmoke() =>
-        Assert.Equal(0, await SmokeTests.RunT8Async());
+        Assert.Equal(0, await SmokeTests.RunFileTransferAsync());
 
     [Fact]
     public async Task SmallDownloadsInARowAllEndWithTheirContent()

@@ -13,7 +13,7 @@ public sealed class ScreenAndInputTests
 
     [Fact]
     public async Task HostSenderCapturesScreenIntoFullFrame() =>
-        Assert.Equal(0, await SmokeTests.RunT3Async());
+        Assert.Equal(0, await SmokeTests.RunVideoStreamAsync());
 
     [Fact]
     public async Task ChangedScreenArrivesAsTileOfItsRectangle()

@@ -24,7 +24,7 @@ public sealed class SignalingTests : IClassFixture<SignalingServerFixture>, IDis
 
     [Fact]
     public async Task RegisterApproveLoginClaimAndConnect() =>
-        Assert.Equal(0, await SmokeTests.RunT2Async());
+        Assert.Equal(0, await SmokeTests.RunSignalingHelloAsync());
 
     [Fact]
     public async Task SessionErrorPaths()
