@@ -25,7 +25,7 @@ public static class JpegUtil
     }
 
     /// <summary>JPEG 를 원래 크기로 디코딩해 dst 에 BGR(3바이트) 로 쓴다.</summary>
-    public static void DecodeJpegFullToBgra(ReadOnlySpan<byte> jpeg, Span<byte> dst, out int width, out int height)
+    public static void DecodeJpegFullToBgr(ReadOnlySpan<byte> jpeg, Span<byte> dst, out int width, out int height)
     {
         using var data = SKData.CreateCopy(jpeg);
         using var codec = SKCodec.Create(data) ?? throw new InvalidDataException("Not a JPEG image.");
@@ -47,9 +47,9 @@ public static class JpegUtil
     }
 
     /// <summary>크기를 아는 JPEG(타일)를 dst 에 BGR 로 디코딩한다.</summary>
-    public static void DecodeJpegToBgra(ReadOnlySpan<byte> jpeg, Span<byte> dst, int width, int height)
+    public static void DecodeJpegToBgr(ReadOnlySpan<byte> jpeg, Span<byte> dst, int width, int height)
     {
-        DecodeJpegFullToBgra(jpeg, dst, out var w, out var h);
+        DecodeJpegFullToBgr(jpeg, dst, out var w, out var h);
         if (w != width || h != height)
             throw new InvalidDataException($"JPEG is {w}x{h}, expected {width}x{height}.");
     }

@@ -169,8 +169,8 @@ public static class SmokeTests
 
                                             canvasW = (int)fw;
                                             canvasH = (int)fh;
-                                            var rgb = new byte[canvasW * canvasH * 3];
-                                            JpegUtil.DecodeJpegFullToBgra(jpeg, rgb, out var dw, out var dh);
+                                            var bgr = new byte[canvasW * canvasH * 3];
+                                            JpegUtil.DecodeJpegFullToBgr(jpeg, bgr, out var dw, out var dh);
                                             if (dw != canvasW || dh != canvasH)
                                             {
                                                 Log($"full size mismatch {dw}x{dh} vs {canvasW}x{canvasH}");
@@ -320,7 +320,7 @@ public static class SmokeTests
         var roundtrip = new byte[n * n * 3];
         try
         {
-            JpegUtil.DecodeJpegToBgra(jpeg, roundtrip, n, n);
+            JpegUtil.DecodeJpegToBgr(jpeg, roundtrip, n, n);
         }
         catch (Exception ex)
         {

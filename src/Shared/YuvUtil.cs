@@ -122,20 +122,20 @@ public static class YuvUtil
         Vector128<int> c128,
         Vector128<int> c16)
     {
-        var rs = Vector128.AsInt16(Ssse3.Shuffle(px, Vector128.Create(
+        var bs = Vector128.AsInt16(Ssse3.Shuffle(px, Vector128.Create(
             0, 128, 4, 128, 8, 128, 12, 128, 128, 128, 128, 128, 128, 128, 128, 128)));
         var gs = Vector128.AsInt16(Ssse3.Shuffle(px, Vector128.Create(
             1, 128, 5, 128, 9, 128, 13, 128, 128, 128, 128, 128, 128, 128, 128, 128)));
-        var bs = Vector128.AsInt16(Ssse3.Shuffle(px, Vector128.Create(
+        var rs = Vector128.AsInt16(Ssse3.Shuffle(px, Vector128.Create(
             2, 128, 6, 128, 10, 128, 14, 128, 128, 128, 128, 128, 128, 128, 128, 128)));
         var z = Vector128<short>.Zero;
-        var r = Vector128.AsInt32(Sse2.UnpackLow(rs, z));
-        var g = Vector128.AsInt32(Sse2.UnpackLow(gs, z));
         var b = Vector128.AsInt32(Sse2.UnpackLow(bs, z));
+        var g = Vector128.AsInt32(Sse2.UnpackLow(gs, z));
+        var r = Vector128.AsInt32(Sse2.UnpackLow(rs, z));
         var sum = Sse2.Add(Sse2.Add(Sse2.Add(
-            Sse41.MultiplyLow(b, c66),
+            Sse41.MultiplyLow(r, c66),
             Sse41.MultiplyLow(g, c129)),
-            Sse41.MultiplyLow(r, c25)),
+            Sse41.MultiplyLow(b, c25)),
             c128);
         return Sse2.Add(Sse2.ShiftRightArithmetic(sum, 8), c16);
     }
@@ -148,12 +148,12 @@ public static class YuvUtil
         for (int x = 0; x < width; x += 2)
         {
             int o0 = x * 4, o1 = o0 + 4;
-            int rAvg = (row0[o0] + row0[o1] + row1[o0] + row1[o1]) >> 2;
+            int bAvg = (row0[o0] + row0[o1] + row1[o0] + row1[o1]) >> 2;
             int gAvg = (row0[o0 + 1] + row0[o1 + 1] + row1[o0 + 1] + row1[o1 + 1]) >> 2;
-            int bAvg = (row0[o0 + 2] + row0[o1 + 2] + row1[o0 + 2] + row1[o1 + 2]) >> 2;
+            int rAvg = (row0[o0 + 2] + row0[o1 + 2] + row1[o0 + 2] + row1[o1 + 2]) >> 2;
 
-            int u = ((-38 * bAvg - 74 * gAvg + 112 * rAvg + 128) >> 8) + 128;
-            int v = ((112 * bAvg - 94 * gAvg - 18 * rAvg + 128) >> 8) + 128;
+            int u = ((-38 * rAvg - 74 * gAvg + 112 * bAvg + 128) >> 8) + 128;
+            int v = ((112 * rAvg - 94 * gAvg - 18 * bAvg + 128) >> 8) + 128;
             uv[x] = ClampByte(u);
             uv[x + 1] = ClampByte(v);
         }
@@ -192,14 +192,14 @@ public static class YuvUtil
                 int V = nv12[uvIndex + 1] - 128;
 
                 int C = 298 * Y + 128;
-                int B = (C + 409 * V) >> 8;
+                int R = (C + 409 * V) >> 8;
                 int G = (C - 100 * U - 208 * V) >> 8;
-                int R = (C + 516 * U) >> 8;
+                int B = (C + 516 * U) >> 8;
 
                 int o = outRow + x * 3;
-                bgr[o] = ClampByte(R);
+                bgr[o] = ClampByte(B);
                 bgr[o + 1] = ClampByte(G);
-                bgr[o + 2] = ClampByte(B);
+                bgr[o + 2] = ClampByte(R);
             }
         });
     }

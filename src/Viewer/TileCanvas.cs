@@ -27,7 +27,7 @@ public sealed class TileCanvas
     public void ApplyFullJpeg(ReadOnlySpan<byte> jpeg)
     {
         var bgr = _bgrScratch ?? throw new InvalidOperationException("Canvas not initialized.");
-        JpegUtil.DecodeJpegFullToBgra(jpeg, bgr, out var w, out var h);
+        JpegUtil.DecodeJpegFullToBgr(jpeg, bgr, out var w, out var h);
         EnsureSize(w, h);
         BlitBgr(0, 0, w, h, bgr);
     }
@@ -41,7 +41,7 @@ public sealed class TileCanvas
             || (long)y + h > _bitmap.PixelHeight)
             throw new ArgumentOutOfRangeException(nameof(x), "Tile rectangle lies outside the canvas.");
         var tile = new byte[w * h * 3];
-        JpegUtil.DecodeJpegToBgra(jpeg, tile, w, h);
+        JpegUtil.DecodeJpegToBgr(jpeg, tile, w, h);
         BlitBgr(x, y, w, h, tile);
     }
 

@@ -33,7 +33,7 @@ public sealed class ScreenAndInputTests
         Assert.True(VideoFrameHeader.TryParseTile(payload, out _, out _, out var col, out var row, out var tw, out var th, out _, out var jpeg));
         var (_, _, w, h) = new VideoTileLayout((int)fw, (int)fh, tileSize).GetTileRect(col, row);
         Assert.Equal((w, h), (tw, th));
-        JpegUtil.DecodeJpegToBgra(jpeg, new byte[tw * th * 3], tw, th);
+        JpegUtil.DecodeJpegToBgr(jpeg, new byte[tw * th * 3], tw, th);
     }
 
     [Fact]

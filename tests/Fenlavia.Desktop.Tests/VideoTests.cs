@@ -30,7 +30,7 @@ public sealed class VideoTests
         Assert.Equal(FrameKind.VideoJpegFull, kind);
         Assert.True(VideoFrameHeader.TryParseFull(payload, out var fw, out var fh, out _, out _, out _, out var jpeg));
         var bgr = new byte[fw * fh * 3];
-        JpegUtil.DecodeJpegFullToBgra(jpeg, bgr, out var dw, out var dh);
+        JpegUtil.DecodeJpegFullToBgr(jpeg, bgr, out var dw, out var dh);
         Assert.Equal((W, H), (dw, dh));
         Assert.InRange(bgr[0], 190, 210); // B
         Assert.InRange(bgr[1], 90, 110);  // G
@@ -43,7 +43,7 @@ public sealed class VideoTests
         Assert.Equal(FrameKind.VideoJpegTile, kind);
         Assert.True(VideoFrameHeader.TryParseTile(payload, out _, out _, out var col, out var row, out var pw, out var ph, out _, out var tj));
         Assert.Equal((1, 1, 64, 32), ((int)col, (int)row, (int)pw, (int)ph));
-        JpegUtil.DecodeJpegToBgra(tj, new byte[pw * ph * 3], pw, ph);
+        JpegUtil.DecodeJpegToBgr(tj, new byte[pw * ph * 3], pw, ph);
     }
 
     private static byte[] Solid(byte b, byte g, byte r)
