@@ -788,7 +788,7 @@ public partial class FileTransferWindow : Window
 
         try
         {
-            await _session.MkdirHostAsync(_hostPath, name!.Trim(), _cts.Token);
+            await _session.MkdirHostAsync(_hostPath, name.Trim(), _cts.Token);
             await RefreshHostAsync();
         }
         catch (Exception ex)

@@ -72,7 +72,7 @@ namespace Fenlavia.Desktop
         public MainWindow()
         {
             InitializeComponent();
-            SessionIdInput.Attach(PeerIdBox, 6);
+            SessionIdInput.Attach(PeerIdBox, SessionIdInput.DefaultMaxDigits);
             Ui.LoadSaved();
             _settings = AppSettings.Load();
             _api = new SignalingApiClient(_settings.ServerBaseUrl);
@@ -131,13 +131,13 @@ namespace Fenlavia.Desktop
         {
             if (!PeerIdBox.IsEnabled)
                 return;
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 if (!PeerIdBox.IsEnabled)
                     return;
                 PeerIdBox.Focus();
                 PeerIdBox.SelectAll();
-            }), System.Windows.Threading.DispatcherPriority.Input);
+            }, System.Windows.Threading.DispatcherPriority.Input);
         }
 
         /// <summary>미발급 ID(404)는 작은 안내창을 띄우고 Remote ID 입력칸으로 포커스한다.</summary>
@@ -432,7 +432,7 @@ namespace Fenlavia.Desktop
                 return;
             }
 
-            if (!SessionIdInput.IsComplete(peerId, 6))
+            if (!SessionIdInput.IsComplete(peerId, SessionIdInput.DefaultMaxDigits))
             {
                 MessageBox.Show(this, Ui.T("msg.invalidPeerId"), "Fenlavia");
                 FocusPeerIdBox();

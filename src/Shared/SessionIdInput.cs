@@ -114,7 +114,6 @@ public static partial class SessionIdInput
         var combined = head.Insert(start, insert);
         var filtered = Filter(combined, maxDigits);
         box.Text = filtered;
-        var newCaret = System.Math.Min(start + insert.Length, filtered.Length);
-        box.CaretIndex = newCaret;
+        box.CaretIndex = System.Math.Min(start + insert.Length, filtered.Length);
     }
 }

@@ -3,13 +3,13 @@ using System.Buffers.Binary;
 
 namespace Fenlavia.Desktop.Shared;
 
-/// <summary>모니터 이미지 프레임 Wire 헤더 (ft==0x00 payload 앞부분).</summary>
+/// <summary>모니터 이미지 프레임 Wire 헤더 (VideoJpegFull·VideoJpegTile payload 앞부분).</summary>
 public static class VideoFrameHeader
 {
     public const int FullHeaderBytes = 20;
     public const int TileHeaderBytes = 28;
 
-    /// <summary>ft==0x00 깃 영상 payload 바이트 배열.</summary>
+    /// <summary>VideoJpegFull 전체 영상 payload 바이트 배열.</summary>
     public static byte[] PackFull(
         uint frameWidth,
         uint frameHeight,
@@ -28,7 +28,7 @@ public static class VideoFrameHeader
         return payload;
     }
 
-    /// <summary>ft==0x01 타일 1개 payload 바이트 배열.</summary>
+    /// <summary>VideoJpegTile 타일 1개 payload 바이트 배열.</summary>
     public static byte[] PackTile(
         uint frameWidth,
         uint frameHeight,

@@ -3,7 +3,7 @@ using System;
 namespace Fenlavia.Desktop.Shared;
 
 /// <summary>
-/// 기획서 3.4의 타일 맵 계산: 마지막 열/행의 잘림(crop)을 허용한다.
+/// 타일 맵 계산: 마지막 열/행의 잘림(crop)을 허용한다.
 /// </summary>
 public sealed class VideoTileLayout
 {

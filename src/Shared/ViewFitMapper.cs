@@ -3,7 +3,7 @@ using System;
 namespace Fenlavia.Desktop.Shared;
 
 /// <summary>
-/// 뷰포트(컨트롤)·영상 픽셀·정규화 화면 좌표 변환. WPF 비의존(Win32 SendInput은 Agent).
+/// 뷰포트(컨트롤)·영상 픽셀·정규화 화면 좌표 변환. WPF 비의존(Win32 SendInput은 HostInputReceiver).
 /// </summary>
 public static class ViewFitMapper
 {

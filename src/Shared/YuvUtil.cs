@@ -19,7 +19,7 @@ public static class YuvUtil
     /// <summary>NV12 버퍼 크기</summary>
     public static int Nv12Size(int width, int height) => width * height * 3 / 2;
 
-    /// <summary>False = 스칼라 강제(터널 스트리밍 속도 검증·진단용)</summary>
+    /// <summary>False = 스칼라 강제(속도 검증·진단용)</summary>
     public static bool PreferSimd { get; set; }
 
     /// <summary>마지막 Bgra→NV12 호출의 실제 백엔드(진단용)</summary>
@@ -175,7 +175,7 @@ public static class YuvUtil
         return ClampByte(((66 * R + 129 * G + 25 * B + 128) >> 8) + 16);
     }
 
-    /// <summary>NV12 버퍼를 BGR24로 변환 (Agent 디코더 출력용). 행 단위 병렬.</summary>
+    /// <summary>NV12 버퍼를 BGR24로 변환. 행 단위 병렬.</summary>
     public static void Nv12ToBgr24(byte[] nv12, int width, int height, byte[] bgr)
     {
         int ySize = width * height;

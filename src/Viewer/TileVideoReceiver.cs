@@ -194,7 +194,7 @@ public sealed class TileVideoReceiver : IAsyncDisposable
 
                     var layout = new VideoTileLayout((int)fw, (int)fh, _tileSize);
                     var (x, y, w, h) = layout.GetTileRect(tx, ty);
-                    _pendingTiles[(tx, ty)] = new PendingTile((int)fw, (int)fh, x, y, (int)w, (int)h, jpeg);
+                    _pendingTiles[(tx, ty)] = new PendingTile((int)fw, (int)fh, x, y, w, h, jpeg);
                     ScheduleTileFlush();
                 }
             }
