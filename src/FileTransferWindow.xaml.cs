@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using Fenlavia.Desktop.Host;
 using Fenlavia.Desktop.Shared;
 using Fenlavia.Desktop.Viewer;
 
@@ -406,7 +407,7 @@ public partial class FileTransferWindow : Window
             vm.Status = Ui.T("ft.statusCanceled");
             vm.SpeedText = "";
         }
-        catch (Exception ex) when (!_closing)
+        catch (Exception ex)
         {
             vm.Status = Ui.T("ft.statusError");
             vm.Error = ex.Message;
@@ -590,6 +591,8 @@ public partial class FileTransferWindow : Window
                 var name = Path.GetFileName(item.Path.TrimEnd('\\'));
                 if (string.IsNullOrEmpty(name))
                     continue;
+                if (item.IsDirectory && FilePathUtil.IsSameOrInside(_localPath, item.Path))
+                    throw new IOException(Ui.T("ft.copyIntoItself"));
 
                 var dest = UniqueLocalPath(Path.Combine(_localPath, name));
                 if (item.IsDirectory)

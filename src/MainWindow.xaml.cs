@@ -61,6 +61,8 @@ namespace Fenlavia.Desktop
         /// <summary>Remote Desktop 파이프라인이 살아 있는지.</summary>
         private bool _sessionActive;
         private bool _localClosing;
+        /// <summary>닫기 전 정리(종료 알림·ID 반납)를 마쳤는지 — 마칠 때까지 창 닫기를 미룬다.</summary>
+        private bool _closeCleanupDone;
         /// <summary>상대 이탈 팝업을 이미 표시했는지.</summary>
         private bool _disconnectNotified;
 
@@ -222,6 +224,9 @@ namespace Fenlavia.Desktop
 
         private async void OnClosing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
+            if (_closeCleanupDone) return;
+            e.Cancel = true;
+            if (_localClosing) return;
             _localClosing = true;
             _lifetime.Cancel();
             CloseViewerWindow();
@@ -238,6 +243,8 @@ namespace Fenlavia.Desktop
                 }
                 catch { }
             }
+            _closeCleanupDone = true;
+            Close();
         }
 
         private async void OnLoaded(object sender, RoutedEventArgs e)

@@ -45,4 +45,9 @@ public static class FilePathUtil
                 return candidate;
         }
     }
+
+    /// <summary>path 가 folder 자체이거나 그 아래인지. 폴더를 그 안으로 복사하면 복사본이 끝없이 중첩된다.</summary>
+    public static bool IsSameOrInside(string path, string folder) =>
+        (Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)) + Path.DirectorySeparatorChar).StartsWith(
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 }

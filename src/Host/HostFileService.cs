@@ -276,6 +276,8 @@ public sealed class HostFileService : IAsyncDisposable
             var name = Path.GetFileName(src.TrimEnd('\\'));
             if (string.IsNullOrEmpty(name))
                 throw new InvalidOperationException("invalid source");
+            if (Directory.Exists(src) && FilePathUtil.IsSameOrInside(destDir, src))
+                throw new InvalidOperationException("폴더를 그 안으로 복사할 수 없습니다.");
 
             var dest = Path.Combine(destDir, name);
             dest = FilePathUtil.UniquePath(dest);
@@ -566,6 +568,7 @@ public sealed class HostFileService : IAsyncDisposable
                 await SendRawAsync(frame, ct).ConfigureAwait(false);
                 offset += read;
             }
+            ct.ThrowIfCancellationRequested();
 
             await SendControlAsync(new FileControlMessage
             {

@@ -133,6 +133,7 @@ public static class Ui
         ["ft.confirmDelete"] = ("선택한 항목을 삭제할까요?\n{0}", "Delete selected items?\n{0}"),
         ["ft.needFolder"] = ("폴더를 연 다음에 사용할 수 있습니다.", "Open a folder first."),
         ["ft.clipboardEmpty"] = ("복사된 항목이 없습니다.", "Clipboard is empty."),
+        ["ft.copyIntoItself"] = ("폴더를 그 안으로 복사할 수 없습니다.", "A folder cannot be copied into itself."),
         ["ft.needHostFolder"] = ("Host에서 대상 폴더를 먼저 열어 주세요.", "Open a destination folder on the Host first."),
         ["ft.needLocalFolder"] = ("내 PC에서 저장 폴더를 먼저 열어 주세요.", "Open a local destination folder first."),
         ["ft.overwrite"] = ("파일이 이미 있습니다. 덮어쓸까요?\n{0}", "File exists. Overwrite?\n{0}"),

@@ -163,6 +163,9 @@ public sealed class FileTransferSession : IAsyncDisposable
                 UploadProgress?.Invoke(jobId, offset, fi.Length);
             }
             ct.ThrowIfCancellationRequested();
+            // 호스트가 도중에 TransferError 로 끝낸 업로드는 _uploads 에서 빠져 있다
+            if (!_uploads.ContainsKey(jobId))
+                throw new InvalidOperationException("upload failed");
         }
         catch (OperationCanceledException)
         {
@@ -268,10 +271,7 @@ public sealed class FileTransferSession : IAsyncDisposable
     private void FinishDownload(Guid jobId, bool ok, string? error)
     {
         if (!_downloads.TryRemove(jobId, out var dl))
-        {
-            JobFinished?.Invoke(jobId, ok, error);
             return;
-        }
         try
         {
             dl.Stream.Dispose();
@@ -295,8 +295,8 @@ public sealed class FileTransferSession : IAsyncDisposable
 
     private void FinishUpload(Guid jobId, bool ok, string? error)
     {
-        _uploads.TryRemove(jobId, out _);
-        JobFinished?.Invoke(jobId, ok, error);
+        if (_uploads.TryRemove(jobId, out _))
+            JobFinished?.Invoke(jobId, ok, error);
     }
 
     private TaskCompletionSource<FileControlMessage> NewPending(string reqId)

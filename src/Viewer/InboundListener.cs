@@ -30,6 +30,7 @@ public sealed class InboundListener : IAsyncDisposable
         catch (SocketException)
         {
             // IPv6/듀얼스택이 막힌 환경 → IPv4 전용 폴백
+            _listener?.Dispose();
             try
             {
                 _listener = new TcpListener(IPAddress.Any, preferredPort);
@@ -37,6 +38,7 @@ public sealed class InboundListener : IAsyncDisposable
             }
             catch (SocketException)
             {
+                _listener?.Dispose();
                 _listener = new TcpListener(IPAddress.IPv6Any, 0);
                 try { _listener.Server.DualMode = true; } catch { }
                 _listener.Start();

@@ -173,7 +173,9 @@ public sealed class MouseInputSender : IDisposable
         else
         {
             _pressed &= ~button;
-            _image.ReleaseMouseCapture();
+            // 다른 버튼이 아직 눌려 있으면 캡처를 유지한다: 놓으면 LostMouseCapture 가 그 버튼도 뗀다
+            if (_pressed == MouseButtons.None)
+                _image.ReleaseMouseCapture();
         }
         e.Handled = true;
         _ = SendAsync(new MouseInputMessage

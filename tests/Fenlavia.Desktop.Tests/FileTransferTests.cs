@@ -83,6 +83,9 @@ public sealed class FileTransferTests : IAsyncLifetime
         await _viewer.DeleteHostAsync(Path.Combine(_hostRoot, "gone.txt"), CancellationToken.None);
         await _viewer.CopyHostAsync(a, sub, CancellationToken.None);
         await _viewer.RenameHostAsync(a, "b.txt", CancellationToken.None);
+        // 폴더를 그 안으로 붙여넣으면 끝없이 중첩되지 않고 거절된다.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _viewer.CopyHostAsync(sub, sub, CancellationToken.None));
+        Assert.False(Directory.Exists(Path.Combine(sub, "sub")));
 
         var names = (await _viewer.ListHostAsync(_hostRoot, CancellationToken.None)).Select(e => e.Name);
         Assert.Equal(["sub", "b.txt"], names);
@@ -94,13 +97,22 @@ public sealed class FileTransferTests : IAsyncLifetime
     public async Task HostErrorsComeBackAsExceptions()
     {
         var local = Path.Combine(_hostRoot, "local.txt");
+        var finished = new List<Guid>();
+        _viewer.JobFinished += (id, _, _) => { lock (finished) finished.Add(id); };
+        var download = Guid.NewGuid();
+        var upload = Guid.NewGuid();
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            _viewer.DownloadFileAsync(Guid.NewGuid(), _hostRoot, "missing.txt", local, CancellationToken.None));
+            _viewer.DownloadFileAsync(download, _hostRoot, "missing.txt", local, CancellationToken.None));
+        await File.WriteAllTextAsync(Path.Combine(_hostRoot, "up.txt"), "x");
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _viewer.UploadFileAsync(upload, Path.Combine(_hostRoot, "up.txt"), _hostRoot, "..", CancellationToken.None));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _viewer.MkdirHostAsync(_hostRoot, "..", CancellationToken.None));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _viewer.DeleteHostAsync(Path.Combine(_hostRoot, "missing.txt"), CancellationToken.None));
         Assert.False(File.Exists(local));
         Assert.False(File.Exists(local + ".fenlavia.partial"));
+        // 거절·오류로 끝난 작업마다 JobFinished 는 한 번이다 (뒤의 Mkdir·Delete 응답 전에 모두 처리된다).
+        Assert.Equal([download, upload], finished);
     }
 }
